@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
+using System.IO.Ports;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -26,6 +29,9 @@ namespace YL2200ConfiguratorV11.Tests
         {
             using (HtmlStyleChipSelectForm form = new HtmlStyleChipSelectForm())
             {
+                Assert.Equal("PelveVan Configurator", form.Text);
+                Assert.Equal("YL2200", TestUi.Field<ComboBox>(form, "modelCombo").SelectedItem.ToString());
+                Assert.StartsWith("等待检测", Status(form));
                 SelectModel(form, "YL6611B");
                 Assert.Equal("速率", TestUi.Field<Label>(form, "baudFieldLabel").Text);
                 Assert.Equal("地址", TestUi.Field<Label>(form, "slaveFieldLabel").Text);
@@ -35,6 +41,22 @@ namespace YL2200ConfiguratorV11.Tests
                 SelectModel(form, "伺服 / 多电机集成");
                 Assert.Equal("YL6611B", TestUi.Field<ComboBox>(form, "modelCombo").SelectedItem.ToString());
                 Assert.Equal("速率", TestUi.Field<Label>(form, "baudFieldLabel").Text);
+            }
+        }
+
+        [Fact]
+        public void RefreshListsTheSerialPortsAndScalingFollowsTheWindow()
+        {
+            using (HtmlStyleChipSelectForm form = new HtmlStyleChipSelectForm())
+            {
+                ComboBox ports = TestUi.Field<ComboBox>(form, "portCombo");
+                ports.Items.Clear();
+                TestUi.Click(TestUi.Field<RoundedPillControl>(form, "refreshButton"));
+                Assert.Contains(TestUi.DevicePort, ports.Items.Cast<object>());
+                Assert.Equal("检测到 " + SerialPort.GetPortNames().Length + " 个串口", TestUi.Field<Label>(form, "connectionTextLabel").Text);
+
+                form.ClientSize = new Size(1260, 845);
+                Assert.Equal(230, TestUi.Field<RoundedPillControl>(form, "detectButton").Width);
             }
         }
 
