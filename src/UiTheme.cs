@@ -48,8 +48,6 @@ namespace YL2200ConfiguratorV11
 
         public static void ApplyRoundedRegion(Control control, int radius)
         {
-            if (control.Width <= 0 || control.Height <= 0)
-                return;
             Region old = control.Region;
             using (GraphicsPath path = RoundedRect(new Rectangle(0, 0, control.Width, control.Height), radius))
                 control.Region = new Region(path);
