@@ -889,9 +889,16 @@ namespace YL2200ConfiguratorV11
             chipTagLabel.Invalidate();
             chipTitleLabel.Text = info.Title;
             chipDescLabel.Text = info.Description;
-            // The old pills are removed and new ones built for each model; the removed controls
-            // are not disposed here.
+            // The old pills are removed and disposed, with their fonts, and new ones built for
+            // each model.
+            Control[] oldTags = new Control[chipSpecsPanel.Controls.Count];
+            chipSpecsPanel.Controls.CopyTo(oldTags, 0);
             chipSpecsPanel.Controls.Clear();
+            foreach (Control oldTag in oldTags)
+            {
+                oldTag.Font.Dispose();
+                oldTag.Dispose();
+            }
             foreach (string spec in info.Specs)
             {
                 RoundedPillControl tag = new RoundedPillControl();
@@ -1164,6 +1171,8 @@ namespace YL2200ConfiguratorV11
             }
             catch (Exception ex)
             {
+                // The form may have been hidden before the failure.
+                Show();
                 UpdateActionStatus("界面打开失败：" + ex.Message, UiTheme.Danger, UiTheme.Danger);
                 UpdatePortStatus();
                 MessageBox.Show("主界面打开失败：" + ex.Message, "PelveVan Configurator", MessageBoxButtons.OK, MessageBoxIcon.Error);

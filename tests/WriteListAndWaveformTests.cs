@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -94,7 +95,9 @@ namespace YL2200ConfiguratorV11.Tests
                     if (open is WaveformForm)
                         plot = (WaveformForm)open;
                 TestUi.Pump(800);
-                List<WaveSample> samples = TestUi.Field<List<WaveSample>>(TestUi.Field<WaveformPanel>(plot, "waveform"), "samples");
+                WaveformPanel panel = TestUi.Field<WaveformPanel>(plot, "waveform");
+                Assert.Equal(68, panel.Top);
+                List<WaveSample> samples = TestUi.Field<List<WaveSample>>(panel, "samples");
                 Assert.True(samples.Count >= 5);
                 Assert.NotEqual(samples[0].Value, samples[samples.Count - 1].Value);
 
@@ -106,6 +109,30 @@ namespace YL2200ConfiguratorV11.Tests
                 }, null, form, plot);
                 Assert.True(plot.IsDisposed);
                 Assert.Single(seen);
+            }
+            finally
+            {
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void ClosingTheWaveformDuringAFailingReadEndsItsWorkerQuietly()
+        {
+            // The stand-in answers address 0 only, so every read at address 1 times out.
+            MainForm form = TestUi.ShowMainForm(1);
+            try
+            {
+                WaveformForm plot = new WaveformForm(form, 0x6A, "MSCNT", 50);
+                plot.Show();
+                TestUi.Pump(100);
+                plot.Close();
+                Assert.True(plot.IsDisposed);
+                Assert.True(TestUi.Field<System.Threading.Thread>(plot, "worker").Join(2000));
+                // The worker's loop once more on this thread, where an escaping exception shows:
+                // its read was still in flight when the window closed, and it fails.
+                typeof(WaveformForm).GetField("running", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(plot, true);
+                TestUi.Call(typeof(WaveformForm), plot, "ReadLoop");
             }
             finally
             {
