@@ -567,8 +567,8 @@ namespace YL2200ConfiguratorV11
             button.Font = UiTheme.Font(12, FontStyle.Bold);
             if (primary)
             {
-                button.FillColor = Color.FromArgb(211, 34, 42);
-                button.BorderColor = Color.FromArgb(211, 34, 42);
+                button.FillColor = UiTheme.Accent;
+                button.BorderColor = UiTheme.Accent;
                 button.TextColor = Color.White;
             }
             else
@@ -1188,8 +1188,8 @@ namespace YL2200ConfiguratorV11
         {
             Control panel = (Control)sender;
             Rectangle rect = new Rectangle(0, 0, panel.Width, panel.Height);
-            using (LinearGradientBrush brush = new LinearGradientBrush(rect, Color.White, Color.FromArgb(247, 248, 250), 90F))
-            using (Pen pen = new Pen(Color.FromArgb(227, 230, 234)))
+            using (LinearGradientBrush brush = new LinearGradientBrush(rect, Color.White, UiTheme.SurfaceSoft, 90F))
+            using (Pen pen = new Pen(UiTheme.BorderSoft))
             {
                 e.Graphics.FillRectangle(brush, rect);
                 e.Graphics.DrawLine(pen, 0, panel.Height - 1, panel.Width, panel.Height - 1);
@@ -1198,7 +1198,7 @@ namespace YL2200ConfiguratorV11
 
         private void AppBarPaint(object sender, PaintEventArgs e)
         {
-            using (Pen pen = new Pen(Color.FromArgb(227, 230, 234)))
+            using (Pen pen = new Pen(UiTheme.BorderSoft))
             {
                 e.Graphics.DrawLine(pen, 0, ((Control)sender).Height - 1, ((Control)sender).Width, ((Control)sender).Height - 1);
             }
@@ -1237,7 +1237,7 @@ namespace YL2200ConfiguratorV11
                         e.Graphics.FillEllipse(glow, glowRect);
                     }
                 }
-                using (SolidBrush dot = new SolidBrush(Color.FromArgb(26, 143, 86)))
+                using (SolidBrush dot = new SolidBrush(UiTheme.Green))
                 {
                     e.Graphics.FillEllipse(dot, dotRect);
                 }
@@ -1254,7 +1254,7 @@ namespace YL2200ConfiguratorV11
             Rectangle rect = new Rectangle(0, 0, card.Width - 1, card.Height - 1);
             using (GraphicsPath path = UiTheme.RoundedRect(rect, 10))
             using (SolidBrush bg = new SolidBrush(UiTheme.SurfaceSoft))
-            using (Pen border = new Pen(Color.FromArgb(227, 230, 234)))
+            using (Pen border = new Pen(UiTheme.BorderSoft))
             {
                 e.Graphics.FillPath(bg, path);
                 e.Graphics.DrawPath(border, path);
@@ -1269,7 +1269,7 @@ namespace YL2200ConfiguratorV11
             {
                 e.Graphics.FillRectangle(shadow, 0, 0, ((Control)sender).Width, 24);
             }
-            using (Pen pen = new Pen(Color.FromArgb(227, 230, 234)))
+            using (Pen pen = new Pen(UiTheme.BorderSoft))
             {
                 e.Graphics.DrawLine(pen, 0, 0, ((Control)sender).Width, 0);
             }
