@@ -944,7 +944,7 @@ namespace YL2200ConfiguratorV11
         private void LayoutEntryPage()
         {
             // Resize can fire before BuildLayout has captured a base size; with a zero base the
-            // ratios above would divide by zero.
+            // ratios below would divide by zero.
             if (windowPanel == null || entryBaseClientSize.Width <= 0 || entryBaseClientSize.Height <= 0)
             {
                 return;
@@ -1061,7 +1061,7 @@ namespace YL2200ConfiguratorV11
 
         private int ScaleInt(int value, float scale)
         {
-            // Rounds half away from zero only through Math.Round's default banker's rounding, e.g.
+            // Math.Round's default is banker's rounding, so a half goes to the even neighbour, e.g.
             // 2.5 → 2 and 3.5 → 4.
             return (int)Math.Round(value * scale);
         }
